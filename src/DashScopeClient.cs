@@ -104,7 +104,7 @@ public sealed class DashScopeClient : IDisposable
             Parameters: new RequestParameters(
                 EnableSequential: enableSequential,
                 N: imageCount,
-                Resolution: resolution));
+                Size: resolution));
 
         using var response = await _httpClient.PostAsJsonAsync(
             "api/v1/services/aigc/multimodal-generation/generation",
