@@ -12,6 +12,7 @@ public sealed class DashScopeClient : IDisposable
     private readonly HttpClient _httpClient;
     private readonly bool _ownsHttpClient;
     private readonly RateLimiter _rateLimiter;
+    private readonly AuthenticationHeaderValue _authorization;
 
     /// <summary>
     /// Initializes a new instance of the <see cref="DashScopeClient"/> class.
@@ -38,9 +39,9 @@ public sealed class DashScopeClient : IDisposable
         // The default address is applied only when the supplied client has none, so a caller's own
         // BaseAddress is kept; the relative endpoint path in the POST depends on it.
         _httpClient.BaseAddress ??= new Uri("https://dashscope-intl.aliyuncs.com/");
-        // This overwrites any Authorization header already set on a shared client, so every
-        // request through that client afterwards carries this key, including the image downloads.
-        _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", apiKey);
+        // The key goes only on the generation request, so neither a shared client's other requests
+        // nor the image downloads from other hosts carry it.
+        _authorization = new AuthenticationHeaderValue("Bearer", apiKey);
 
         // Up to permitLimit requests pass per window; up to 100 further callers wait in arrival
         // order, and beyond that a lease comes back unacquired. For example, 10 per 60 seconds
@@ -64,6 +65,8 @@ public sealed class DashScopeClient : IDisposable
         {
             _httpClient.Dispose();
         }
+
+        _rateLimiter.Dispose();
     }
 
     /// <summary>
@@ -106,10 +109,12 @@ public sealed class DashScopeClient : IDisposable
                 N: imageCount,
                 Size: resolution));
 
-        using var response = await _httpClient.PostAsJsonAsync(
-            "api/v1/services/aigc/multimodal-generation/generation",
-            request,
-            cancellationToken);
+        using var httpRequest = new HttpRequestMessage(HttpMethod.Post, "api/v1/services/aigc/multimodal-generation/generation")
+        {
+            Content = JsonContent.Create(request)
+        };
+        httpRequest.Headers.Authorization = _authorization;
+        using var response = await _httpClient.SendAsync(httpRequest, cancellationToken);
 
         response.EnsureSuccessStatusCode();
 

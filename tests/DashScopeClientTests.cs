@@ -120,6 +120,7 @@ public class DashScopeClientTests
             Assert.Equal([Path.Combine(folder, "shot_1.jpg"), Path.Combine(folder, "shot_2.png")], paths);
             Assert.Equal("/a/first.jpg", File.ReadAllText(paths[0]));
             Assert.Equal("/b/second", File.ReadAllText(paths[1]));
+            Assert.All(handler.Requests, sent => Assert.Null(sent.Request.Headers.Authorization));
         }
         finally
         {
